@@ -105,7 +105,7 @@ public sealed class Plugin : BaseUnityPlugin
                     auraStrength,
                     message => Logger.LogInfo(message),
                     message => Logger.LogWarning(message),
-                    withModel: standingModelEnabled);
+                    standingModelPreview: standingModelEnabled);
             }
             catch (Exception e)
             {
@@ -181,7 +181,7 @@ public sealed class Plugin : BaseUnityPlugin
                     {
                         return DevelopmentEffects.Start(enemyType, directory, saturation, strength,
                             message => Logger.LogInfo(message),
-                            message => Logger.LogWarning(message), requireVersion: true, withModel: true);
+                            message => Logger.LogWarning(message), soloLiveTest: true, standingModelPreview: true);
                     }
                     catch (Exception e)
                     {

@@ -261,7 +261,7 @@ internal sealed class BrackenStateReader
     /// Walks up the base types, one declared level at a time. The first field with the name
     /// decides: a wrong type returns null instead of searching further up.
     /// </summary>
-    private static FieldInfo Bind(Type type, string name, Type expected)
+    internal static FieldInfo Bind(Type type, string name, Type expected)
     {
         for (; type != null; type = type.BaseType)
         {
