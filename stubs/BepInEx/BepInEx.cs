@@ -37,14 +37,14 @@ namespace BepInEx
             Location = location;
         }
 
-        public BepInPlugin Metadata { get; }
+        internal BepInPlugin Metadata { get; }
         public string Location { get; }
     }
 
     public static class Paths
     {
         public static string ConfigPath { get; private set; } = "";
-        public static string PluginPath { get; private set; } = "";
+        internal static string PluginPath { get; private set; } = "";
 
         internal static void SetRoot(string gameRoot)
         {
@@ -123,12 +123,12 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        private readonly string sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) => this.sourceName = sourceName;
 
-        public void LogInfo(object data) => Console.WriteLine($"[Info   :{SourceName,10}] {data}");
-        public void LogWarning(object data) => Console.WriteLine($"[Warning:{SourceName,10}] {data}");
+        public void LogInfo(object data) => Console.WriteLine($"[Info   :{sourceName,10}] {data}");
+        public void LogWarning(object data) => Console.WriteLine($"[Warning:{sourceName,10}] {data}");
     }
 }
 

@@ -118,7 +118,7 @@ namespace UnityEngine
         internal static void RaiseQuitting() => quitting?.Invoke();
     }
 
-    public enum ColorSpace { Uninitialized = -1, Gamma, Linear }
+    public enum ColorSpace { Gamma, Linear }
 
     public static class QualitySettings
     {
@@ -142,7 +142,7 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public CameraType cameraType { get; set; } = CameraType.Game;
+        public CameraType cameraType { get; } = CameraType.Game;
     }
 
     public static class LayerMask
@@ -156,7 +156,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
 
         internal virtual bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
@@ -251,7 +250,7 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             Vector3 unit = direction.normalized;
             foreach (Collider collider in Object.FindObjectsOfType(typeof(Collider)).Cast<Collider>())
-                if (collider.enabled && (layerMask & (1 << collider.gameObject.layer)) != 0 &&
+                if ((layerMask & (1 << collider.gameObject.layer)) != 0 &&
                     !(collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) &&
                     collider.Raycast(origin, unit, maxDistance, out RaycastHit hit))
                     hits.Add(hit);
@@ -262,7 +261,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4 }
 
     public abstract class RenderPipelineAsset { }
 

@@ -13,7 +13,7 @@ public sealed class Transform : Component
     internal Transform() { }
 
     public Vector3 localPosition { get; set; }
-    public Quaternion localRotation { get; set; } = Quaternion.identity;
+    internal Quaternion localRotation { get; set; } = Quaternion.identity;
     public Vector3 localScale { get; set; } = Vector3.one;
     public Transform parent => parentValue;
 
@@ -87,15 +87,15 @@ public struct Vector3 : IEquatable<Vector3>
         this.z = z;
     }
 
-    public static Vector3 zero => default;
+    internal static Vector3 zero => default;
     public static Vector3 one => new(1f, 1f, 1f);
     public static Vector3 up => new(0f, 1f, 0f);
     public static Vector3 down => new(0f, -1f, 0f);
-    public static Vector3 forward => new(0f, 0f, 1f);
+    internal static Vector3 forward => new(0f, 0f, 1f);
 
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
-    public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
+    internal Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
 
     public void Normalize() => this = normalized;
 
@@ -103,7 +103,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => a * d;
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -112,9 +111,9 @@ public struct Vector3 : IEquatable<Vector3>
     public override int GetHashCode() => HashCode.Combine(x, y, z);
     public override string ToString() => FormattableString.Invariant($"({x:F2}, {y:F2}, {z:F2})");
 
-    public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-    public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-    public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
+    internal static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+    internal static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+    internal static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
@@ -164,7 +163,7 @@ public struct Quaternion
         return v + t * q.w + Vector3.Cross(u, t);
     }
 
-    public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
+    internal static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
 
     public static Quaternion AngleAxis(float angle, Vector3 axis)
     {
