@@ -155,6 +155,8 @@ public sealed class JobTests
         Assert.Equal(40f, Game.Find<ParticleSystem>("aura(Clone)").emission.rateOverTimeMultiplier, 2);
         game.Request("height 2");
         Assert.Contains("original=3.000, target=2.000, final=2.000 m", game.Log);
+        game.Request("walk", 6.6);
+        Assert.Contains("[RenderPreview] Walk complete: travel=1.200 m", game.Log);
 
         game.Request("height 9");
         Assert.Contains("[RenderPreview] Height must be between 1.000 and 3.000 m.", game.Log);
