@@ -107,6 +107,8 @@ internal sealed class InGameRenderPreviewRunner : UnityEngine.MonoBehaviour
             catch (Exception e)
             {
                 nextAttempt = now + 1f;
+                // A runner whose setup failed is destroyed, so a later attempt builds a fresh one.
+                if (instance != null) UnityEngine.Object.Destroy(instance.gameObject);
                 warning($"{tag} Camera bootstrap failed: {e.Message}");
             }
         };
