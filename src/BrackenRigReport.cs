@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace GojoBracken;
 

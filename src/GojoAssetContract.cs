@@ -1,7 +1,3 @@
-using BepInEx;
-using HarmonyLib;
-using UnityEngine;
-
 namespace GojoBracken;
 
 /// <summary>

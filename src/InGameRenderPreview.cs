@@ -1,4 +1,3 @@
-using BepInEx.Logging;
 using System;
 using System.Globalization;
 using System.IO;
