@@ -11,14 +11,14 @@ namespace GojoBracken;
 /// is created from a render callback only once the solo gameplay camera actually renders, so
 /// nothing starts before gameplay.
 /// </summary>
-internal sealed class InGameRenderPreviewRunner : UnityEngine.MonoBehaviour
+internal sealed class InGameRenderPreviewRunner : MonoBehaviour
 {
     private static InGameRenderPreviewRunner instance;
-    private static Action<UnityEngine.Rendering.ScriptableRenderContext, UnityEngine.Camera> cameraRendered;
+    private static Action<ScriptableRenderContext, Camera> cameraRendered;
     private InGameRenderPreview preview;
     private Func<DevelopmentEffects> openLive;
     private Action<string> liveWarning;
-    private Func<UnityEngine.Camera> soloCamera;
+    private Func<Camera> soloCamera;
     private DevelopmentEffects live;
     private bool attemptedLive;
     private bool liveWasReady;
@@ -30,7 +30,7 @@ internal sealed class InGameRenderPreviewRunner : UnityEngine.MonoBehaviour
 
     internal static void StartPreview(
         string directory,
-        Func<UnityEngine.Camera> soloCamera,
+        Func<Camera> soloCamera,
         Action<string> info,
         Action<string> warning)
     {
@@ -39,13 +39,13 @@ internal sealed class InGameRenderPreviewRunner : UnityEngine.MonoBehaviour
         Arm("[RenderPreview]", soloCamera, info, warning, runner =>
         {
             runner.preview = new InGameRenderPreview(directory, soloCamera, info, warning);
-            info($"[RenderPreview] Solo gameplay camera rendered in {UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}. " +
+            info($"[RenderPreview] Solo gameplay camera rendered in {SceneManager.GetActiveScene().name}. " +
                 $"Runner {runner.GetInstanceID()} watching: {runner.preview.RequestPath}");
         });
     }
 
     internal static void StartLiveTest(
-        Func<UnityEngine.Camera> soloCamera,
+        Func<Camera> soloCamera,
         Func<DevelopmentEffects> openLive,
         Action<string> info,
         Action<string> warning)
@@ -61,7 +61,7 @@ internal sealed class InGameRenderPreviewRunner : UnityEngine.MonoBehaviour
 
     private static void Arm(
         string tag,
-        Func<UnityEngine.Camera> soloCamera,
+        Func<Camera> soloCamera,
         Action<string> info,
         Action<string> warning,
         Action<InGameRenderPreviewRunner> configure)
@@ -74,12 +74,12 @@ internal sealed class InGameRenderPreviewRunner : UnityEngine.MonoBehaviour
         {
             // A live, enabled runner already exists, so the callback does nothing.
             if (instance != null && instance.isActiveAndEnabled) return;
-            float now = UnityEngine.Time.realtimeSinceStartup;
+            float now = Time.realtimeSinceStartup;
             // Attempts are throttled to one per second of real time, and only game cameras are
             // considered.
             if (now < nextAttempt ||
                 renderedCamera == null ||
-                renderedCamera.cameraType != UnityEngine.CameraType.Game) return;
+                renderedCamera.cameraType != CameraType.Game) return;
             try
             {
                 // soloCamera may throw; the catch below applies the same one-second retry delay.
@@ -92,7 +92,7 @@ internal sealed class InGameRenderPreviewRunner : UnityEngine.MonoBehaviour
                     UnityEngine.Object.Destroy(instance.gameObject);
                     return;
                 }
-                var go = new UnityEngine.GameObject("GojoBracken render preview runner");
+                var go = new GameObject("GojoBracken render preview runner");
                 // The runner must survive scene loads because it is created only once per camera
                 // bootstrap.
                 UnityEngine.Object.DontDestroyOnLoad(go);
@@ -101,7 +101,7 @@ internal sealed class InGameRenderPreviewRunner : UnityEngine.MonoBehaviour
                 instance.logTag = tag;
                 // Removed again in OnDestroy so a destroyed runner does not keep receiving scene
                 // events.
-                UnityEngine.SceneManagement.SceneManager.sceneLoaded += instance.OnSceneLoaded;
+                SceneManager.sceneLoaded += instance.OnSceneLoaded;
                 configure(instance);
             }
             catch (Exception e)
@@ -112,15 +112,15 @@ internal sealed class InGameRenderPreviewRunner : UnityEngine.MonoBehaviour
                 warning($"{tag} Camera bootstrap failed: {e.Message}");
             }
         };
-        UnityEngine.Rendering.RenderPipelineManager.endCameraRendering += cameraRendered;
-        UnityEngine.Application.quitting += StopBootstrap;
+        RenderPipelineManager.endCameraRendering += cameraRendered;
+        Application.quitting += StopBootstrap;
         info($"{tag} Armed. Waiting for the solo gameplay camera to render.");
     }
 
     private static void StopBootstrap()
     {
-        UnityEngine.Rendering.RenderPipelineManager.endCameraRendering -= cameraRendered;
-        UnityEngine.Application.quitting -= StopBootstrap;
+        RenderPipelineManager.endCameraRendering -= cameraRendered;
+        Application.quitting -= StopBootstrap;
         cameraRendered = null;
     }
 
@@ -176,7 +176,7 @@ internal sealed class InGameRenderPreviewRunner : UnityEngine.MonoBehaviour
         {
             nextHeartbeat = now + 15f;
             info($"[RenderPreview] Runner {GetInstanceID()} poll {pollCount}, " +
-                $"active scene={UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}, " +
+                $"active scene={SceneManager.GetActiveScene().name}, " +
                 $"request present={File.Exists(preview.RequestPath)}.");
         }
         preview.Poll();
@@ -189,7 +189,7 @@ internal sealed class InGameRenderPreviewRunner : UnityEngine.MonoBehaviour
         preview?.TickCycle(Time.deltaTime);
     }
 
-    private void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+    private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
         info($"{logTag} Runner {GetInstanceID()} saw scene load: {scene.name} ({mode}). Polls so far: {pollCount}.");
         nextHeartbeat = 0f;
@@ -201,12 +201,12 @@ internal sealed class InGameRenderPreviewRunner : UnityEngine.MonoBehaviour
         // attachment is released here rather than kept.
         live?.Dispose();
         live = null;
-        info?.Invoke($"{logTag} Runner {GetInstanceID()} disabled after {pollCount} polls, active scene={UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}.");
+        info?.Invoke($"{logTag} Runner {GetInstanceID()} disabled after {pollCount} polls, active scene={SceneManager.GetActiveScene().name}.");
     }
 
     private void OnDestroy()
     {
-        UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnSceneLoaded;
+        SceneManager.sceneLoaded -= OnSceneLoaded;
         info?.Invoke($"{logTag} Runner {GetInstanceID()} destroyed after {pollCount} polls.");
         preview?.Dispose();
         // Only the current runner clears the static, so an old runner being destroyed cannot drop

@@ -245,7 +245,7 @@ public sealed class Plugin : BaseUnityPlugin
                     rigReport.Cancel("report callback failed");
                 }
             }
-            yield return new UnityEngine.WaitForSecondsRealtime(0.5f);
+            yield return new WaitForSecondsRealtime(0.5f);
         }
     }
 
