@@ -176,22 +176,22 @@ namespace GojoBracken
             try
             {
                 if (string.IsNullOrWhiteSpace(directory)) throw new InvalidDataException("A plugin asset directory is required.");
-                string path = Path.Combine(directory, "gojobracken");
+                string path = Path.Combine(directory, GojoAssetContract.BundleName);
                 if (!File.Exists(path)) throw new FileNotFoundException("Missing gojobracken bundle beside the plugin DLL.");
                 temp = AssetBundle.LoadFromFile(path);
                 if (temp == null) throw new InvalidDataException("Unity could not open gojobracken. Check the bundle platform, Unity version, or corruption.");
-                GameObject model = temp.LoadAsset<GameObject>("gojo");
-                GameObject aura = temp.LoadAsset<GameObject>("aura");
-                AudioClip voice = temp.LoadAsset<AudioClip>("domain_expansion");
-                TextAsset credits = temp.LoadAsset<TextAsset>("asset_credits");
+                GameObject model = temp.LoadAsset<GameObject>(GojoAssetContract.Model);
+                GameObject aura = temp.LoadAsset<GameObject>(GojoAssetContract.Aura);
+                AudioClip voice = temp.LoadAsset<AudioClip>(GojoAssetContract.Voice);
+                TextAsset credits = temp.LoadAsset<TextAsset>(GojoAssetContract.Credits);
                 // Only the required assets are validated. Any failure here unloads the whole
                 // bundle through finally.
                 Validate(model, aura, voice, credits);
-                AudioClip music = temp.LoadAsset<AudioClip>("aggro_music");
+                AudioClip music = temp.LoadAsset<AudioClip>(GojoAssetContract.Music);
                 // temp is cleared only after the new GojoAssetBundle owns it, so finally unloads
                 // the bundle only when loading failed. Music is optional, and a zero-sample clip
                 // counts as absent. BoostVoice depends only on whether the asset name exists.
-                assets = new GojoAssetBundle(temp, model, aura, voice, music != null && music.samples > 0 ? music : null, temp.Contains("uniform_voice_boost"), credits.text); temp = null; return true;
+                assets = new GojoAssetBundle(temp, model, aura, voice, music != null && music.samples > 0 ? music : null, temp.Contains(GojoAssetContract.BoostedVoice), credits.text); temp = null; return true;
             }
             catch (Exception exception) { error = "Gojo assets unavailable; keep vanilla Bracken visible. " + exception.GetType().Name + ": " + exception.Message; return false; }
             finally { if (temp != null) temp.Unload(true); }
@@ -215,7 +215,7 @@ namespace GojoBracken
             if (animators.Length == 0) throw new InvalidDataException("Gojo requires an Animator with an animation controller.");
             foreach (Animator animator in animators) if (animator.runtimeAnimatorController == null) throw new InvalidDataException("Gojo Animator is missing its animation controller.");
             if (aura.GetComponentsInChildren<ParticleSystem>(true).Length == 0) throw new InvalidDataException("Aura requires a ParticleSystem.");
-            ValidatePrefab(model, "gojo"); ValidatePrefab(aura, "aura");
+            ValidatePrefab(model, GojoAssetContract.Model); ValidatePrefab(aura, GojoAssetContract.Aura);
         }
         private static void ValidatePrefab(GameObject prefab, string name)
         {

@@ -176,8 +176,8 @@ namespace GojoBracken
 
             if (bundle == null) bundle = AssetBundle.LoadFromFile(Path.Combine(directory, BundleName));
             if (bundle == null) throw new InvalidOperationException($"Could not open {BundleName}.");
-            GameObject source = bundle.LoadAsset<GameObject>("gojo");
-            GameObject aura = bundle.LoadAsset<GameObject>("aura");
+            GameObject source = bundle.LoadAsset<GameObject>(GojoAssetContract.Model);
+            GameObject aura = bundle.LoadAsset<GameObject>(GojoAssetContract.Aura);
             BrackenModelAttachment.Validate(source);
             if (aura == null) throw new InvalidOperationException("The preview bundle is missing the aura.");
 
@@ -204,13 +204,13 @@ namespace GojoBracken
             // If the bundle declares voice_source but its clip is missing or empty, the code
             // throws instead of quietly falling back to the test tone.
             AudioClip voice = testTone && bundle.Contains("voice_source")
-                ? bundle.LoadAsset<AudioClip>("domain_expansion") : null;
+                ? bundle.LoadAsset<AudioClip>(GojoAssetContract.Voice) : null;
             if (testTone && bundle.Contains("voice_source") && (voice == null || voice.samples <= 0))
                 throw new InvalidOperationException("The preview bundle declares a voice source but has no valid domain_expansion clip.");
             // previewClip is only set when the clip is synthesized here. Clear destroys only that
             // clip, and imported clips stay with the bundle.
             if (voice == null) previewClip = CreatePreviewClip(testTone);
-            AudioClip aggro = voice != null ? bundle.LoadAsset<AudioClip>("aggro_music") : null;
+            AudioClip aggro = voice != null ? bundle.LoadAsset<AudioClip>(GojoAssetContract.Music) : null;
             if (aggro != null) info("[RenderPreview] Loaded aggro music for the phase cycle.");
             cycleAudio = voice == null ? "synthetic tone" : "imported voice clip";
             // An aggro hold lasts at least 2.5 s, or long enough for the whole voice plus 0.25 s.
@@ -220,7 +220,7 @@ namespace GojoBracken
             if (!BrackenCosmeticController.TryCreate(
                 anchor.transform, BrackenV81Presentation.SupportedMvid, aura,
                 voice ?? previewClip, 12f, 1f,
-                out controller, out string failure, aggro, voice != null && bundle.Contains("uniform_voice_boost")))
+                out controller, out string failure, aggro, voice != null && bundle.Contains(GojoAssetContract.BoostedVoice)))
                 throw new InvalidOperationException(failure);
             info("[RenderPreview] Placed local model: fixed standing pose; aura width/depth scale=1.2; " +
                 "height scale=1.500; flame height calm/full=1.200/1.500.");
