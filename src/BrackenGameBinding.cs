@@ -69,10 +69,8 @@ internal sealed class BrackenGameBinding : MonoBehaviour
         BrackenModelAttachment? localModel = null;
         try
         {
-            BrackenModelAttachment? attachedModel = null;
             if (modelPrefab != null)
-                attachedModel = BrackenModelAttachment.Create(enemy.transform, attachedVisibilityReader.SnapshotRenderers(enemy), modelPrefab, attachedVisibility, modelScale);
-            localModel = attachedModel;
+                localModel = BrackenModelAttachment.Create(enemy.transform, attachedVisibilityReader.SnapshotRenderers(enemy), modelPrefab, attachedVisibility, modelScale);
             binding = enemy.gameObject.AddComponent<BrackenGameBinding>();
             binding.enemy = enemy;
             binding.reader = stateReader;
@@ -80,9 +78,9 @@ internal sealed class BrackenGameBinding : MonoBehaviour
             binding.controller = created;
             binding.warning = warning;
             binding.traceVisibleLayers = traceVisibleLayers;
-            binding.replacement = attachedModel;
-            if (attachedModel is not null)
-                binding.forceHidden = attachedModel.IsHiddenByGame;
+            binding.replacement = localModel;
+            if (localModel is not null)
+                binding.forceHidden = localModel.IsHiddenByGame;
             PropertyInfo? isOwner = enemy.GetType().GetProperty("IsOwner", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             // Only a readable, non-indexed bool property is used. Otherwise Sample warns once and
             // passes false.
@@ -132,8 +130,7 @@ internal sealed class BrackenGameBinding : MonoBehaviour
                 Stop();
                 return;
             }
-            BrackenVisibility visibility;
-            if (!visibilityReader!.TryRead(enemy, out visibility, out error, forceHidden, traceVisibleLayers))
+            if (!visibilityReader!.TryRead(enemy, out BrackenVisibility visibility, out error, forceHidden, traceVisibleLayers))
                 throw new InvalidOperationException(error);
             replacement?.Sync(visibility);
             controller.SetVisibility(visibility);

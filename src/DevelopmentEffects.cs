@@ -50,9 +50,7 @@ namespace GojoBracken
             // A module version mismatch disables effects and returns null, while an invalid
             // strength throws. Strength must be finite and within 0 to 3.
             if (enemyType == null || !typeof(Component).IsAssignableFrom(enemyType) || enemyType.Module.ModuleVersionId != BrackenV81Presentation.SupportedMvid) { warning("[Effects] Disabled: FlowermanAI does not match the inspected v81 assembly. Vanilla visuals retained."); return null; } new BrackenV81Presentation(enemyType.Module.ModuleVersionId, saturation, 8f); if (float.IsNaN(strength) || float.IsInfinity(strength) || strength < 0f || strength > 3f) throw new ArgumentOutOfRangeException("strength");
-            GojoAssetBundle bundle;
-            string error;
-            if (!GojoAssetBundle.TryLoad(directory, out bundle, out error)) { warning("[Effects] Disabled: " + error); return null; }
+            if (!GojoAssetBundle.TryLoad(directory, out GojoAssetBundle bundle, out string error)) { warning("[Effects] Disabled: " + error); return null; }
             info("[Effects] Development cosmetics enabled; standingModelPreview=" + standingModelPreview + ". Non-owner/unknown anger uses phase approximation. Animation adaptation is incomplete.");
             return new DevelopmentEffects(enemyType, bundle, saturation, strength, info, warning, standingModelPreview, soloLiveTest);
         }
@@ -96,10 +94,9 @@ namespace GojoBracken
                     else discovered.Remove(enemy);
                     continue;
                 }
-                int discoveredFrame;
                 // A newly active candidate is only attached on a later frame than the one it was
                 // first seen on. The frame number is what is stored.
-                if (!discovered.TryGetValue(enemy, out discoveredFrame))
+                if (!discovered.TryGetValue(enemy, out int discoveredFrame))
                 {
                     TraceCandidate(enemy, "discovered; waiting one frame for EnemyAI.Start");
                     // wait one frame so game-owned Start can initialize renderer arrays
@@ -124,7 +121,7 @@ namespace GojoBracken
                     {
                         // The standing preview passes a scale of 1/0.7, about 1.4286. Otherwise
                         // the scale is 1.
-                        BrackenGameBinding binding = BrackenGameBinding.Attach(enemy, enemyType.Module.ModuleVersionId, assets.Aura, assets.Voice, saturation, strength, warning, standingModelPreview ? assets.Model : null, standingModelPreview ? 1f / .7f : 1f, soloLiveTest ? info : (Action<string>)null, true, assets.Music, assets.BoostVoice);
+                        BrackenGameBinding binding = BrackenGameBinding.Attach(enemy, enemyType.Module.ModuleVersionId, assets.Aura, assets.Voice, saturation, strength, warning, standingModelPreview ? assets.Model : null, standingModelPreview ? 1f / .7f : 1f, soloLiveTest ? info : null, true, assets.Music, assets.BoostVoice);
                         attempted[enemy] = binding;
                         if (binding != null) info("[Effects] Attached cosmetics to Bracken " + enemy.GetInstanceID() + "; standingModelPreview=" + standingModelPreview + "; " + binding.ModelPoseStatus + (standingModelPreview ? "; trial height=3.000 m; aura width/depth scale=1.2; height scale=1.500; flame height calm/full=1.200/1.500" : ""));
                         else TraceCandidate(enemy, "skipped: Bracken was already dead");
@@ -135,10 +132,9 @@ namespace GojoBracken
         }
         private void TraceCandidate(Component enemy, string status)
         {
-            string previous;
             // Outside solo tests this never logs. Inside them, a status is logged only when it
             // differs from the last one for that enemy, so repeated scans stay quiet.
-            if (!soloLiveTest || (candidateStatus.TryGetValue(enemy, out previous) && previous == status)) return;
+            if (!soloLiveTest || (candidateStatus.TryGetValue(enemy, out string previous) && previous == status)) return;
             candidateStatus[enemy] = status;
             info(string.Format("[Effects] FlowermanAI id={0}, name={1}, scene={2}: {3}.",
                 enemy.GetInstanceID(), enemy.name, enemy.gameObject.scene.name, status));
