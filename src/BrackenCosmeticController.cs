@@ -163,7 +163,7 @@ internal sealed class BrackenCosmeticController : MonoBehaviour
         // Aura levels up to 0.15 give 0 and a level of 1 gives 1. For example, level 0.575 gives
         // (0.575 - 0.15) / 0.85 = 0.5. Music volume follows this value, so music is silent at low
         // levels.
-        float purpleIntensity = Mathf.Clamp01((LastFrame.AuraLevel - 0.15f) / 0.85f);
+        float purpleIntensity = Mathf.Clamp01((LastFrame.AuraLevel - BrackenV81Presentation.BaselineAura) / 0.85f);
         for (int i = 0; i < particles!.Length; i++)
         {
             ParticleSystem particle = particles[i];

@@ -219,7 +219,7 @@ namespace GojoBracken
 
             if (!BrackenCosmeticController.TryCreate(
                 anchor.transform, BrackenV81Presentation.SupportedMvid, aura,
-                voice ?? previewClip, 12f, 1f,
+                voice ?? previewClip, BrackenV81Presentation.DefaultSaturationAnger, 1f,
                 out controller, out string failure, aggro, voice != null && bundle.Contains(GojoAssetContract.BoostedVoice)))
                 throw new InvalidOperationException(failure);
             info("[RenderPreview] Placed local model: fixed standing pose; aura width/depth scale=1.2; " +

@@ -62,7 +62,7 @@ public sealed class Plugin : BaseUnityPlugin
         var angerSaturation = Config.Bind(
             "DevelopmentEffects",
             "AngerSaturation",
-            12f,
+            BrackenV81Presentation.DefaultSaturationAnger,
             "Positive cosmetic saturation threshold, not a game anger limit. Restart after changing.").Value;
         var auraStrength = Config.Bind(
             "DevelopmentEffects",
