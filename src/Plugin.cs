@@ -4,7 +4,6 @@ using UnityEngine;
 using System;
 using System.Diagnostics;
 using System.IO;
-using Debug = UnityEngine.Debug;
 
 namespace GojoBracken;
 
